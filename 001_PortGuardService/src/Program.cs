@@ -9,9 +9,29 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.ServiceProcess;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 return ProtectedAgentEntrypoint.Main(args);
+
+static class ProtectedAgentEntrypoint
+{
+    /// <summary>
+    /// No arguments: the Windows service. Any argument: the local client of the service's pipe.
+    /// </summary>
+    internal static int Main(string[] args)
+    {
+        if (args.Length > 0)
+        {
+            return PortGuardAgent.Main(args).GetAwaiter().GetResult();
+        }
+        var builder = Host.CreateApplicationBuilder();
+        builder.Services.AddWindowsService(options => options.ServiceName = "PortGuardAgent");
+        builder.Services.AddHostedService<ControlWorker>();
+        builder.Build().Run();
+        return 0;
+    }
+}
 
 static class AgentVersion
 {
@@ -265,7 +285,7 @@ static class PnpController
             if (!process.WaitForExit(20_000))
             {
                 process.Kill(entireProcessTree: true);
-                throw new TimeoutException("PnP operation timed out");
+                throw new System.TimeoutException("PnP operation timed out");
             }
             Task.WaitAll(output, error);
             // Exit 3010 means pnputil accepted the change but needs a reboot, so the device state

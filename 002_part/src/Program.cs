@@ -3,7 +3,7 @@ using System.Text;
 
 internal static class PortGuardAgent
 {
-    private static async Task<int> Main(string[] args)
+    internal static async Task<int> Main(string[] args)
     {
         if (args.Length != 1 || !new[] { "status", "block", "allow", "rotate-token", "reload-config" }.Contains(args[0]))
         {

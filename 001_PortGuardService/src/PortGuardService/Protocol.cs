@@ -68,6 +68,12 @@ internal sealed class Delivery
     [JsonPropertyName("lease_id")] public string? LeaseId { get; set; }
     [JsonPropertyName("lease_expires_at")] public string? LeaseExpiresAt { get; set; }
 }
+internal sealed class CommandInfo
+{
+    [JsonPropertyName("command_id")] public string? CommandId { get; set; }
+    [JsonPropertyName("type")] public string? Type { get; set; }
+    [JsonPropertyName("expires_at")] public string? ExpiresAt { get; set; }
+}
 internal sealed class PollInfo
 {
     [JsonPropertyName("delivery")] public Delivery? Delivery { get; set; }
@@ -91,6 +97,21 @@ internal sealed class Inventory
     [JsonPropertyName("disk_capacity")] public DiskCapacity? DiskCapacity { get; set; }
     [JsonPropertyName("host_resources")] public HostResources? HostResources { get; set; }
 }
+internal sealed class OsInfo
+{
+    [JsonPropertyName("name")] public required string Name { get; set; }
+    [JsonPropertyName("version")] public required string Version { get; set; }
+    [JsonPropertyName("architecture")] public required string Architecture { get; set; }
+    [JsonPropertyName("build")] public string? Build { get; set; }
+    [JsonPropertyName("edition")] public string? Edition { get; set; }
+}
+internal sealed class DiskCapacity
+{
+    [JsonPropertyName("collected_at")] public required string CollectedAt { get; set; }
+    [JsonPropertyName("status")] public required string Status { get; set; }
+    [JsonPropertyName("volumes")] public required List<DiskVolume> Volumes { get; set; }
+    [JsonPropertyName("message")] public string? Message { get; set; }
+}
 internal sealed class DiskVolume
 {
     [JsonPropertyName("volume_id")] public required string VolumeId { get; set; }
@@ -104,6 +125,14 @@ internal sealed class DiskVolume
     [JsonPropertyName("total_bytes")] public required long TotalBytes { get; set; }
     [JsonPropertyName("used_bytes")] public required long UsedBytes { get; set; }
     [JsonPropertyName("available_bytes")] public required long AvailableBytes { get; set; }
+}
+internal sealed class HostResources
+{
+    [JsonPropertyName("collected_at")] public string? CollectedAt { get; set; }
+    [JsonPropertyName("status")] public string? Status { get; set; }
+    [JsonPropertyName("cpu")] public HostCpu? Cpu { get; set; }
+    [JsonPropertyName("memory")] public HostMemory? Memory { get; set; }
+    [JsonPropertyName("message")] public string? Message { get; set; }
 }
 internal sealed class HostCpu
 {
@@ -142,4 +171,9 @@ internal sealed class DeviceResult
     [JsonPropertyName("observed_state")] public required string ObservedState { get; set; }
     [JsonPropertyName("native_code")] public string? NativeCode { get; set; }
     [JsonPropertyName("message")] public string? Message { get; set; }
+}
+internal sealed class ErrorBody
+{
+    [JsonPropertyName("code")] public required string Code { get; set; }
+    [JsonPropertyName("message")] public required string Message { get; set; }
 }
