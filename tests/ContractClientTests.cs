@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -126,6 +127,8 @@ public class ContractClientTests(ConsoleStandIn console) : IClassFixture<Console
     public async Task AQueuedCommandIsPolledUnderALeaseAndItsResultRecorded()
     {
         using var client = await Enrolled();
+        // A Buddhist-calendar machine culture must not reach the result's UTC stamp.
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
         var queued = await (await console.Operator.PostAsJsonAsync($"{client.State.AgentId}/commands", new { type = "block" })).Content.ReadFromJsonAsync<JsonElement>();
         var delivery = (await client.PollAsync(default)).Delivery!;
         Assert.Equal((queued.GetProperty("command_id").GetString(), Contract.CmdBlock), (delivery.Command!.CommandId, delivery.Command.Type));
@@ -137,6 +140,7 @@ public class ContractClientTests(ConsoleStandIn console) : IClassFixture<Console
         await client.SendResultAsync(delivery.Command.CommandId!, Result(delivery.LeaseId!), default);
         var command = (await ConsoleRecord(client.State.InstallationId!)).GetProperty("commands")[0];
         Assert.Equal("verified", command.GetProperty("result").GetProperty("state").GetString());
+        Assert.InRange(DateTimeOffset.Parse(command.GetProperty("result").GetProperty("finished_at").GetString()!, CultureInfo.InvariantCulture), DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow);
     }
 
     [Fact]

@@ -304,7 +304,7 @@ internal sealed class ControlWorker(Microsoft.Extensions.Logging.ILogger<Control
     // verification.
     var code=rawCode.ValueKind==JsonValueKind.Number?rawCode.GetInt32():-1;
     return new DeviceResult
-    {DeviceId=d.GetProperty("InstanceId").GetString()??throw new System.IO.InvalidDataException(),Outcome="verified",ObservedState=code switch{22=>"disabled",0=>"enabled",_=>"unknown"},NativeCode=code.ToString()};
+    {DeviceId=d.GetProperty("InstanceId").GetString()??throw new System.IO.InvalidDataException(),Outcome="verified",ObservedState=code switch{22=>"disabled",0=>"enabled",_=>"unknown"},NativeCode=code.ToString(System.Globalization.CultureInfo.InvariantCulture)};
   }).ToList();
  }
 

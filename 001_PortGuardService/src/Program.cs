@@ -439,12 +439,13 @@ static class Contract
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>
-    /// The value is always converted to UTC with seven fractional digits. A DateTime of Unspecified
-    /// kind is treated as local time by ToUniversalTime.
+    /// The value is always converted to UTC with seven fractional digits, in the Gregorian calendar
+    /// and with ':' whatever the machine culture. A DateTime of Unspecified kind is treated as local
+    /// time by ToUniversalTime.
     /// </summary>
     public static string Stamp(DateTime? value = null) =>
         (value ?? DateTime.UtcNow).ToUniversalTime().ToString(
-            "yyyy-MM-ddTHH:mm:ss.fffffffZ");
+            "yyyy-MM-ddTHH:mm:ss.fffffffZ", System.Globalization.CultureInfo.InvariantCulture);
 
     public static string Digest(string value) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
