@@ -83,7 +83,9 @@ internal sealed class ControlWorker(Microsoft.Extensions.Logging.ILogger<Control
  }
  private async Task<string> NativeAsync(string action,CancellationToken token)
  {
-  await _native.WaitAsync(token);try{return await Task.Run(()=>PnpController.Execute(action),token);}finally{_native.Release();}
+  // The flag is read again once the semaphore is held, so a pass that waited behind an allow
+  // command does not disable the devices that command just enabled.
+  await _native.WaitAsync(token);try{return _blocked?await Task.Run(()=>PnpController.Execute(action),token):"";}finally{_native.Release();}
  }
  private string InstallationId()
  {
@@ -186,8 +188,9 @@ internal sealed class ControlWorker(Microsoft.Extensions.Logging.ILogger<Control
   if(accepted?.Contains("disk_capacity/v1")==true)collectors.Add(CollectDisk(token));
   if(accepted?.Contains("host_resources/v1")==true)collectors.Add(CollectHost(token));
   // Each collector has its own 20 s deadline, and they run in parallel. A failure in either
-  // collector fails this inventory pass.
-  if(collectors.Count>0)await Task.WhenAll(collectors);
+  // collector fails this inventory pass only: the collector reports itself unavailable, and the
+  // connection with its heartbeats and command polling goes on.
+  if(collectors.Count>0)try{await Task.WhenAll(collectors);}catch when(!token.IsCancellationRequested){}
  }
  private async Task CollectDisk(CancellationToken token)
  {
