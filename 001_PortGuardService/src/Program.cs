@@ -131,9 +131,10 @@ static class OsTelemetry
             // caption/multilingual state are best-effort enrichment
         }
 
-        bool server = string.Equals(installType, "Server", StringComparison.OrdinalIgnoreCase);
+        bool server = installType.StartsWith("Server", StringComparison.OrdinalIgnoreCase);
         // Builds from 22000 onward are reported as Windows 11, and builds from 10240 onward as
-        // Windows 10. The Server install type takes precedence over the build number.
+        // Windows 10. The Server and Server Core install types take precedence over the build
+        // number.
         string name = server
             ? "Windows Server"
             : build >= 22000 ? "Windows 11" : build >= 10240 ? "Windows 10" : "Windows";
