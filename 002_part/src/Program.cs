@@ -21,10 +21,9 @@ internal static class PortGuardAgent
             using var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
             await writer.WriteLineAsync(args[0]);
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-            // A null reply (service closed the pipe without answering) becomes empty, which prints
-            // a blank line and counts as success; a reply not arriving within 90 seconds throws
-            // and exits 4.
-            var response = await reader.ReadLineAsync(timeout.Token) ?? string.Empty;
+            // A null reply (service closed the pipe without answering) and a reply not arriving
+            // within 90 seconds both throw and exit 4.
+            var response = await reader.ReadLineAsync(timeout.Token) ?? throw new IOException("The service closed the pipe without replying.");
             Console.WriteLine(response);
             // Any reply containing "Error" in quotes, in any letter case, exits 1; otherwise 0.
             return response.Contains("\"Error\"", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
