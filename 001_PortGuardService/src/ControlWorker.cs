@@ -247,7 +247,7 @@ internal sealed class ControlWorker(Microsoft.Extensions.Logging.ILogger<Control
    // this file behind with no result.
    entry=new(){Type=command.Type,StartedAt=Contract.Stamp()};DurableJson.Write(journal,entry);
    // An expired authorization must terminate without native authority or evidence.
-   if(!DateTimeOffset.TryParse(command.ExpiresAt,out var command_deadline)||command_deadline<=DateTimeOffset.UtcNow)
+   if(!DateTimeOffset.TryParse(command.ExpiresAt,out var expiresAt)||expiresAt<=DateTimeOffset.UtcNow)
     entry.Result=new(){LeaseId=delivery.LeaseId,State="expired",FinishedAt=Contract.Stamp(),Error=new(){Code="command_expired",Message="Expired before execution."}};
    else{
     var outcome=await ExecuteCommandAsync(command.Type,token);

@@ -218,7 +218,6 @@ static class PnpController
         var byId = allDevices
             .Where(d => d["PNPDeviceID"] is string)
             .ToDictionary(d => (string)d["PNPDeviceID"]!, StringComparer.OrdinalIgnoreCase);
-        var allDrives = allDevices;
         using var disks = new System.Management.ManagementObjectSearcher(
             "SELECT PNPDeviceID,InterfaceType,MediaType,Model FROM Win32_DiskDrive");
         var diskById = disks.Get().Cast<System.Management.ManagementObject>()
@@ -226,7 +225,7 @@ static class PnpController
             .ToDictionary(d => (string)d["PNPDeviceID"]!, StringComparer.OrdinalIgnoreCase);
         // Only DiskDrive entries that classify as USB storage become targets. TransportType is
         // computed a second time here through the same lookup.
-        var candidates = allDrives
+        var candidates = allDevices
             .Where(d => IsUsbStorage(d, byId, diskById))
             .Select(d => new {
                 Name = d["Name"]?.ToString(), InstanceId = d["PNPDeviceID"]?.ToString(), Status = d["Status"]?.ToString(),
@@ -260,8 +259,8 @@ static class PnpController
         {
             // Problem code 22 is the Config Manager code for a disabled device. Devices already in
             // that state are skipped on disable and add no entry to the results.
-            var PnpUtilCode = Convert.ToInt32(byId[target.InstanceId]["ConfigManagerErrorCode"] ?? 0);
-            if (!enable && PnpUtilCode == 22)
+            var problemCode = Convert.ToInt32(byId[target.InstanceId]["ConfigManagerErrorCode"] ?? 0);
+            if (!enable && problemCode == 22)
             {
                 continue;
             }
