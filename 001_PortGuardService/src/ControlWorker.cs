@@ -269,25 +269,25 @@ internal sealed class ControlWorker(Microsoft.Extensions.Logging.ILogger<Control
   try
   {
    var statusBefore=await Task.Run(()=>PnpController.Execute("StatusAll"),token);var originalDevices=ParseDevices(statusBefore);
-   if(type!="usb_storage.status/v1")
+   if(type!=Contract.CmdStatus)
    {
     // The policy file is written and the flag is set before the native call. After a restart, or
     // if the native call fails, the monitor still enforces the requested state.
-    var blocked=type=="usb_storage.block/v1";DurableJson.Write(PolicyPath,new{Blocked=blocked});_blocked=blocked;
+    var blocked=type==Contract.CmdBlock;DurableJson.Write(PolicyPath,new{Blocked=blocked});_blocked=blocked;
     await Task.Run(()=>PnpController.Execute(blocked?"DisableAll":"EnableAll"),token);_enforcementHealthy=true;
    }
    // Verification is intentionally tied to the admitted intent and not a restored policy bit.
    var statusAfter=await Task.Run(()=>PnpController.Execute("StatusAll"),token);var devices=ParseDevices(statusAfter);
-   var expected=type=="usb_storage.block/v1"?"disabled":"enabled";
+   var expected=type==Contract.CmdBlock?"disabled":"enabled";
    // Only block and allow record devices that disappeared. A missing device counts as failed, so a
    // removed target is never reported as verified.
-   if(type!="usb_storage.status/v1")
+   if(type!=Contract.CmdStatus)
     foreach(var original in originalDevices)
      if(!devices.Any(a=>a.DeviceId==original.DeviceId))
       devices.Add(new(){DeviceId=original.DeviceId,ObservedState="unknown",Outcome="failed",Message="Device disappeared during verification."});
    // A status command verifies every device whose state could be read. Block and allow verify only
    // devices that reached "disabled" or "enabled" respectively.
-   foreach(var device in devices)device.Outcome=(type=="usb_storage.status/v1"?device.ObservedState!="unknown":device.ObservedState==expected)?"verified":"failed";
+   foreach(var device in devices)device.Outcome=(type==Contract.CmdStatus?device.ObservedState!="unknown":device.ObservedState==expected)?"verified":"failed";
    var evidence=new Evidence(){Policy=PolicyName,Devices=devices,NativeDetails="Persistent policy and native PnP state checked. Hotplug enforcement uses a periodic scan."};
    if(devices.Any(a=>a.Outcome!="verified"))return("failed",evidence,new(){Code="verification_failed",Message="One or more USB targets did not reach the expected state."});
    return("verified",evidence,null);

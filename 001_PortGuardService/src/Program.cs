@@ -398,8 +398,8 @@ static class Contract
     public const string TokenTail = "AEIMQUYcgkosw048";
     public const int TokenLength = 43;
     public const int MaxBody = 262144;
-    public static readonly string[] Commands = ["usb_storage.status/v1", "usb_storage.block/v1", "usb_storage.allow/v1"];
-    public static readonly string[] Capabilities = ["usb_storage.status/v1", "usb_storage.block/v1", "usb_storage.allow/v1"];
+    public static readonly string[] Commands = [CmdStatus, CmdBlock, CmdAllow];
+    public static readonly string[] Capabilities = [CmdStatus, CmdBlock, CmdAllow];
     public const string CmdStatus = "usb_storage.status/v1";
     public const string CmdBlock = "usb_storage.block/v1";
     public const string CmdAllow = "usb_storage.allow/v1";
